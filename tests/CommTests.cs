@@ -17,11 +17,6 @@ namespace Configurator
             Environment.SetEnvironmentVariable("FTD2XX_DEVICES", null);
         }
 
-        private static StreamReader HexFile(string text)
-        {
-            return new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(text)));
-        }
-
         [Fact]
         public void InterfaceOpenSetsTheLine()
         {
@@ -90,7 +85,7 @@ namespace Configurator
         {
             Comm comm = new Comm();
             comm.InterfaceOpen();
-            Assert.True(comm.FileSchreiben(HexFile("@1A00\n01 02 0A\n0B\n@2B10\nFF E0\nq\n")));
+            Assert.True(comm.FileSchreiben(new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes("@1A00\n01 02 0A\n0B\n@2B10\nFF E0\nq\n")))));
             Assert.True(comm.ReadDaten(0x1A00, 4));
             Assert.Equal(new byte[] { 0x01, 0x02, 0x0A, 0x0B }, comm.CommBuffer.Take(4));
             Assert.True(comm.ReadDaten(0x2B10, 2));
