@@ -58,7 +58,8 @@ namespace Configurator
                 ftStatus = myFtdiDevice.SetDTR(true);
             }
 
-            // DeviceOpen is true only when every step, including raising DTR, succeeded.
+            // DeviceOpen is true only when every step, including raising DTR, succeeded. Else the
+            // adapter is closed again, so that a later open finds it free.
             if (ftStatus == FTDI.FT_STATUS.FT_OK)
             {
                 DeviceOpen = true;
@@ -66,6 +67,7 @@ namespace Configurator
             }
             else
             {
+                myFtdiDevice.Close();
                 DeviceOpen = false;
                 return false;
             }
@@ -345,15 +347,21 @@ namespace Configurator
         // receiption of data with check if the length is correct
         private void Receive(int Zahl_Bytes)
         {
-            Lentgh = 0;
+            byte[] Empfang = new byte[RxBuffer.Length];
+            UInt32 Empfangen = 0;
             // Polls up to 20 times with no delay between reads. It stops as soon as at least
-            // Zahl_Bytes are buffered. Each read overwrites RxBuffer from index 0.
+            // Zahl_Bytes are buffered. Each read lands in RxBuffer from index 0, so the parts are
+            // gathered in Empfang and handed back in RxBuffer and Lentgh.
             for (int i = 0; i < 20; i++)
             {
                 ReadInterface();
-                if (Zahl_Bytes <= Lentgh)
+                Array.Copy(RxBuffer, 0, Empfang, Empfangen, Lentgh);
+                Empfangen += Lentgh;
+                if (Zahl_Bytes <= Empfangen)
                     break;
             }
+            Array.Copy(Empfang, RxBuffer, Empfangen);
+            Lentgh = Empfangen;
         }
 
         // Read Data from ECI3: 
@@ -583,6 +591,7 @@ namespace Configurator
             int Adresse = 0;
             int Wert, j;
             int OnePointerDataBuffer = 0;
+            bool StatusDatei = true;
 
             string str;
             str = sr.ReadLine();
@@ -642,12 +651,17 @@ namespace Configurator
                     }
                 }
                 StatusECI3 = Write(Adresse, OnePointerDataBuffer);
+                // A section that was not taken fails the whole file.
+                if (StatusECI3 == false)
+                {
+                    StatusDatei = false;
+                }
                 // Each section is buffered from CommBuffer index 0, so the counters restart here.
                 Adresse = 0;
                 OnePointerDataBuffer = 0;
             }
             while (ByteZahl != 0);
-            return StatusECI3;
+            return StatusDatei;
         }
 
 

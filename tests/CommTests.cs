@@ -90,6 +90,9 @@ namespace Configurator
             Assert.Equal(new byte[] { 0x01, 0x02, 0x0A, 0x0B }, comm.CommBuffer.Take(4));
             Assert.True(comm.ReadDaten(0x2B10, 2));
             Assert.Equal(new byte[] { 0xFF, 0xE0 }, comm.CommBuffer.Take(2));
+
+            // A section that runs past the end of memory fails the file, though the last one is taken.
+            Assert.False(comm.FileSchreiben(new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes("@FFFF\n01 02\n@2B10\n0C\nq\n")))));
         }
 
         [Fact]

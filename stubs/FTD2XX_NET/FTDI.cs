@@ -1,7 +1,8 @@
 // Stand-in for FTDI's D2XX .NET wrapper FTD2XX_NET, which no registry here serves: no driver and no
 // USB. It plays the adapters named by FTD2XX_DEVICES (descriptions separated by ';'; unset, one
 // "CI-1 V1.0"; "none", none) and, on the cable of an opened one, an ECI3 transmitter with 64 KiB of
-// memory that starts in boot mode and answers the checksummed frames that Comm sends.
+// memory that starts in boot mode and answers the checksummed frames that Comm sends. A reply
+// reaches the host in USB packets of at most 62 data bytes, one more with each poll.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,6 +30,7 @@ namespace FTD2XX_NET
         private bool OperatingMode = false;
         private byte[] Memory = new byte[0x10000];
         private List<byte> Answer = new List<byte>();
+        private int Arrived = 0;
 
         public FT_STATUS OpenByDescription(string description)
         {
@@ -38,6 +40,13 @@ namespace FTD2XX_NET
             Open = true;
             LastOpened = this;
             return FT_STATUS.FT_OK;
+        }
+
+        public FT_STATUS Close()
+        {
+            FT_STATUS status = Status();
+            Open = false;
+            return status;
         }
 
         private FT_STATUS Status()
@@ -80,7 +89,11 @@ namespace FTD2XX_NET
 
         public FT_STATUS GetRxBytesAvailable(ref UInt32 rxBytes)
         {
-            if (Open) rxBytes = (UInt32)Answer.Count;
+            if (Open)
+            {
+                Arrived = Math.Min(Arrived + 62, Answer.Count);
+                rxBytes = (UInt32)Arrived;
+            }
             return Status();
         }
 
@@ -88,9 +101,10 @@ namespace FTD2XX_NET
         {
             if (Open)
             {
-                bytesRead = Math.Min(toRead, (UInt32)Answer.Count);
+                bytesRead = Math.Min(toRead, (UInt32)Arrived);
                 Answer.CopyTo(0, buffer, 0, (int)bytesRead);
                 Answer.RemoveRange(0, (int)bytesRead);
+                Arrived -= (int)bytesRead;
             }
             return Status();
         }
@@ -106,7 +120,8 @@ namespace FTD2XX_NET
         }
 
         // The ECI3 takes each written frame whole. It answers only a frame whose bytes, checksum
-        // included, sum to 0 modulo 256, and in boot mode only the switch 5A A6 to operating mode.
+        // included, sum to 0 modulo 256, in boot mode only the switch 5A A6 to operating mode, and
+        // no read or write that runs past the end of its memory.
         private List<byte> ECI3(byte[] frame)
         {
             List<byte> answer = new List<byte>();
@@ -128,18 +143,20 @@ namespace FTD2XX_NET
                 answer.AddRange(frame);
                 return answer;
             }
+            else if (Adresse + n > Memory.Length)
+                return answer;
             else if (frame[0] == 0x01 && frame.Length == 5)
             {
                 // 01 lo hi n cs: answers 01 lo hi n and the n bytes from the address
                 answer.AddRange(frame.Take(4));
                 for (int i = 0; i < n; i++)
-                    answer.Add(Memory[(Adresse + i) & 0xFFFF]);
+                    answer.Add(Memory[Adresse + i]);
             }
             else if (frame[0] == 0x02 && frame.Length == n + 5)
             {
                 // 02 lo hi n data cs: stores the n bytes at the address, answers n
                 for (int i = 0; i < n; i++)
-                    Memory[(Adresse + i) & 0xFFFF] = frame[4 + i];
+                    Memory[Adresse + i] = frame[4 + i];
                 answer.Add((byte)n);
             }
             else
