@@ -586,17 +586,14 @@ namespace Configurator
         // File writing
         public bool FileSchreiben(System.IO.StreamReader sr)
         {
-            char x = '0';
             int ByteZahl = -1;
             int Adresse = 0;
-            int Wert, j;
+            int Wert;
             int OnePointerDataBuffer = 0;
             bool StatusDatei = true;
 
             string str;
             str = sr.ReadLine();
-            x = str[0];
-            j = str.Length;
 
             do
             {
@@ -605,8 +602,7 @@ namespace Configurator
                     // Example: "@1A00" gives 0x1A00.
                     for (int i = 1; i < 5; i++)
                     {
-                        x = str[i];
-                        Wert = TextToByte(x);
+                        Wert = TextToByte(str[i]);
                         if (i == 1)
                             Adresse += Wert * 0x1000;
                         if (i == 2)
@@ -617,28 +613,24 @@ namespace Configurator
                             Adresse += Wert;
                     }
                     str = sr.ReadLine();
-                    j = str.Length;
                 }
                 while (str[0] != '@' && str[0] != 'q')
                 {
-                    for (int ByteHigh = 0; ByteHigh < j; ByteHigh++)
+                    for (int ByteHigh = 0; ByteHigh < str.Length; ByteHigh++)
                     {
-                        x = str[ByteHigh];
-                        Wert = TextToByte(x);
+                        Wert = TextToByte(str[ByteHigh]);
                         // Characters that are not hex digits, such as spaces, are skipped. A valid
                         // digit always starts a pair with the character after it.
                         if (Wert >= 0)
                         {
                             CommBuffer[OnePointerDataBuffer] = Convert.ToByte(Wert * 0x10);
-                            x = str[ByteHigh + 1];
-                            Wert = TextToByte(x);
+                            Wert = TextToByte(str[ByteHigh + 1]);
                             CommBuffer[OnePointerDataBuffer] = Convert.ToByte(CommBuffer[OnePointerDataBuffer] + Convert.ToByte(Wert));
                             ByteHigh++;
                             OnePointerDataBuffer++;
                         }
                     }
                     str = sr.ReadLine();
-                    j = str.Length;
                     // ByteZahl 1 means another "@" section follows. 0 means 'q' was reached, which
                     // ends the outer loop.
                     if (str[0] == '@')
