@@ -18,7 +18,7 @@ namespace Configurator
 
         public byte[] RxBuffer = new byte[256];
         public byte[] CommBuffer = new byte[0x10000];
-        public UInt32 Lentgh = 0;
+        public UInt32 Length = 0;
         private UInt32 RxBytes = 0;
 
         private bool StatusECI3 = false;
@@ -169,20 +169,20 @@ namespace Configurator
 
         // Read of the Rx Buffer from the interface
         // return of the function is true - no error
-        // number of received byte is saved in the parameter Lentgh
+        // number of received byte is saved in the field Length
         public bool ReadInterface()
         {
             ftStatus = myFtdiDevice.GetRxBytesAvailable(ref RxBytes);
             if (RxBytes > 0)
             {
-                // Lentgh is taken from the bytes-available count before Read. Callers use it as
+                // Length is taken from the bytes-available count before Read. Callers use it as
                 // the frame length, so a frame must fit in RxBuffer's 256 bytes.
-                Lentgh = RxBytes;
+                Length = RxBytes;
                 ftStatus = myFtdiDevice.Read(RxBuffer, RxBytes, ref RxBytes);
             }
             else
             {
-                Lentgh = 0;
+                Length = 0;
             }
             if (ftStatus == FTDI.FT_STATUS.FT_OK)
             {
@@ -219,10 +219,10 @@ namespace Configurator
             System.Threading.Thread.Sleep(200);
             ReadInterface();
             bool StatusBool = false;
-            // With no reply, Lentgh stays 0 and the mode switch counts as failed.
-            if (Lentgh > 0)
+            // With no reply, Length stays 0 and the mode switch counts as failed.
+            if (Length > 0)
             {
-                StatusBool = CheckSumme(Lentgh);
+                StatusBool = CheckSumme(Length);
             }
             if (StatusBool == true)
             {
@@ -296,9 +296,9 @@ namespace Configurator
             System.Threading.Thread.Sleep(200);
             StatusECI3 = ReadInterface();
             // An empty reply keeps the read status, so it is not treated as a checksum failure.
-            if (StatusECI3 && Lentgh > 0)
+            if (StatusECI3 && Length > 0)
             {
-                StatusECI3 = CheckSumme(Lentgh);
+                StatusECI3 = CheckSumme(Length);
             }
 
             if (StatusECI3)
@@ -351,17 +351,17 @@ namespace Configurator
             UInt32 Empfangen = 0;
             // Polls up to 20 times with no delay between reads. It stops as soon as at least
             // Zahl_Bytes are buffered. Each read lands in RxBuffer from index 0, so the parts are
-            // gathered in Empfang and handed back in RxBuffer and Lentgh.
+            // gathered in Empfang and handed back in RxBuffer and Length.
             for (int i = 0; i < 20; i++)
             {
                 ReadInterface();
-                Array.Copy(RxBuffer, 0, Empfang, Empfangen, Lentgh);
-                Empfangen += Lentgh;
+                Array.Copy(RxBuffer, 0, Empfang, Empfangen, Length);
+                Empfangen += Length;
                 if (Zahl_Bytes <= Empfangen)
                     break;
             }
             Array.Copy(Empfang, RxBuffer, Empfangen);
-            Lentgh = Empfangen;
+            Length = Empfangen;
         }
 
         // Read Data from ECI3: 
@@ -389,14 +389,14 @@ namespace Configurator
                 Receive(ActByteToRead + 5);
                 // The reply is accepted only if the checksum matches and the first byte echoes the
                 // read command 0x01.
-                if (CheckSumme(Lentgh) == false || RxBuffer[0] != 0x01 || StatusECI3 == false)
+                if (CheckSumme(Length) == false || RxBuffer[0] != 0x01 || StatusECI3 == false)
                 {
                     StatusECI3 = false;
                     break;
                 }
-                UInt32 AnzParamToCopy = Lentgh;
+                UInt32 AnzParamToCopy = Length;
                 int p = 0;
-                // Copies Lentgh - 5 data bytes starting at RxBuffer[4], which skips the header and
+                // Copies Length - 5 data bytes starting at RxBuffer[4], which skips the header and
                 // leaves out the trailing checksum.
                 while (AnzParamToCopy > 5)
                 {
@@ -492,7 +492,7 @@ namespace Configurator
                         StatusECI3 = ReadInterface();
                         // The device acknowledges a block with a checksummed reply whose first
                         // byte equals the block length.
-                        if (CheckSumme(Lentgh) && RxBuffer[0] == AmountByte && StatusECI3 == true)
+                        if (CheckSumme(Length) && RxBuffer[0] == AmountByte && StatusECI3 == true)
                         {
                             StatusECI3 = true;
                         }
