@@ -586,10 +586,10 @@ namespace Configurator
         // File writing
         public bool FileSchreiben(System.IO.StreamReader sr)
         {
-            int ByteZahl = -1;
+            int NaechsterAbschnitt = -1;
             int Adresse = 0;
             int Wert;
-            int OnePointerDataBuffer = 0;
+            int PointerDataBuffer = 0;
             bool StatusDatei = true;
 
             string str;
@@ -623,26 +623,26 @@ namespace Configurator
                         // digit always starts a pair with the character after it.
                         if (Wert >= 0)
                         {
-                            CommBuffer[OnePointerDataBuffer] = Convert.ToByte(Wert * 0x10);
+                            CommBuffer[PointerDataBuffer] = Convert.ToByte(Wert * 0x10);
                             Wert = TextToByte(str[ByteHigh + 1]);
-                            CommBuffer[OnePointerDataBuffer] = Convert.ToByte(CommBuffer[OnePointerDataBuffer] + Convert.ToByte(Wert));
+                            CommBuffer[PointerDataBuffer] = Convert.ToByte(CommBuffer[PointerDataBuffer] + Convert.ToByte(Wert));
                             ByteHigh++;
-                            OnePointerDataBuffer++;
+                            PointerDataBuffer++;
                         }
                     }
                     str = sr.ReadLine();
-                    // ByteZahl 1 means another "@" section follows. 0 means 'q' was reached, which
-                    // ends the outer loop.
+                    // NaechsterAbschnitt 1 means another "@" section follows. 0 means 'q' was
+                    // reached, which ends the outer loop.
                     if (str[0] == '@')
                     {
-                        ByteZahl = 1;
+                        NaechsterAbschnitt = 1;
                     }
                     if (str[0] == 'q')
                     {
-                        ByteZahl = 0;
+                        NaechsterAbschnitt = 0;
                     }
                 }
-                StatusECI3 = Write(Adresse, OnePointerDataBuffer);
+                StatusECI3 = Write(Adresse, PointerDataBuffer);
                 // A section that was not taken fails the whole file.
                 if (StatusECI3 == false)
                 {
@@ -650,9 +650,9 @@ namespace Configurator
                 }
                 // Each section is buffered from CommBuffer index 0, so the counters restart here.
                 Adresse = 0;
-                OnePointerDataBuffer = 0;
+                PointerDataBuffer = 0;
             }
-            while (ByteZahl != 0);
+            while (NaechsterAbschnitt != 0);
             return StatusDatei;
         }
 
